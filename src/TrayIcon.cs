@@ -1,10 +1,8 @@
 using System;
 using System.Drawing;
 using System.Windows;
-using WinFormsApp = System.Windows.Forms.Application;
 using WinFormsIcon = System.Windows.Forms.NotifyIcon;
 using WinFormsMenu = System.Windows.Forms.ContextMenuStrip;
-using FormsImage = System.Drawing.Image;
 
 namespace ZenneTro;
 
