@@ -102,7 +102,7 @@ namespace ZenneTro
                     os = "windows",
                     appVersion = version,
                     osVersion = Environment.OSVersion.VersionString,
-                    deviceId = Environment.MachineName.Length > 64 ? "windows-host" : "windows-host",
+                    deviceId = "windows-host",
                     eventType = eventType,
                     message = message.Length > 1500 ? message[..1500] : message,
                     stack = stack != null && stack.Length > 8000 ? stack[..8000] : stack
