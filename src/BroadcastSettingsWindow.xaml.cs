@@ -7,10 +7,10 @@ namespace ZenneTro
 {
     public sealed class BroadcastSettingsWindow : Window
     {
-        static readonly SolidColorBrush Fg    = B(232, 234, 240);
-        static readonly SolidColorBrush Muted = B(155, 163, 188);
-        static readonly SolidColorBrush Warn  = B(201, 162, 39);
-        static readonly SolidColorBrush Red   = B(230, 57, 70);
+        static readonly SolidColorBrush Fg    = RgbBrush(232, 234, 240);
+        static readonly SolidColorBrush Muted = RgbBrush(155, 163, 188);
+        static readonly SolidColorBrush Warn  = RgbBrush(201, 162, 39);
+        static readonly SolidColorBrush Red   = RgbBrush(230, 57, 70);
 
         readonly CheckBox _hq;
         readonly RadioButton _vp9, _h264;
@@ -21,7 +21,7 @@ namespace ZenneTro
         /// </summary>
         public BroadcastPresets Result { get; private set; } = null!;
 
-        static SolidColorBrush B(byte r, byte g, byte b) => new SolidColorBrush(Color.FromRgb(r, g, b));
+        static SolidColorBrush RgbBrush(byte r, byte g, byte b) => new SolidColorBrush(Color.FromRgb(r, g, b));
 
         /// <summary>
         /// siteHq is used only while current.Configured is false; once the user has saved, the
@@ -36,7 +36,7 @@ namespace ZenneTro
             ResizeMode = ResizeMode.NoResize;
             WindowStartupLocation = WindowStartupLocation.CenterOwner;
             ShowInTaskbar = false;
-            Background = B(16, 18, 24);
+            Background = RgbBrush(16, 18, 24);
             FontFamily = new FontFamily("Segoe UI");
 
             var root = new StackPanel { Margin = new Thickness(22, 18, 22, 16) };
@@ -60,19 +60,19 @@ namespace ZenneTro
             root.Children.Add(Text("Кодек", 14, Fg, top: 16));
             // An unconfigured preset always preselects VP9, whatever its Codec says, so a
             // first-time user sees the recommended option.
-            var codec = !current.Configured || current.Codec == BroadcastPresets.CodecVp9;
+            var vp9Selected = !current.Configured || current.Codec == BroadcastPresets.CodecVp9;
             _vp9 = new RadioButton
             {
                 Content = Text("VP9 — чётче и плавнее на слабом канале (рекомендуется)", 14, Fg),
                 GroupName = "codec",
-                IsChecked = codec,
+                IsChecked = vp9Selected,
                 Margin = new Thickness(0, 6, 0, 0),
             };
             _h264 = new RadioButton
             {
                 Content = Text("H.264 — как раньше", 14, Fg),
                 GroupName = "codec",
-                IsChecked = !codec,
+                IsChecked = !vp9Selected,
                 Margin = new Thickness(0, 6, 0, 0),
             };
             root.Children.Add(_vp9);
@@ -146,7 +146,7 @@ namespace ZenneTro
             FontWeight = FontWeights.Bold,
             FontSize = 13,
             Foreground = Brushes.White,
-            Background = primary ? Red : B(42, 47, 54),
+            Background = primary ? Red : RgbBrush(42, 47, 54),
             BorderThickness = new Thickness(0),
             Padding = new Thickness(16, 8, 16, 8),
             Margin = new Thickness(10, 0, 0, 0),
