@@ -65,7 +65,7 @@ namespace ZenneTro
                         ack.Set();
                     }
                     catch { }
-                }, null, -1, false);
+                }, null, Timeout.Infinite, false);
             }
             catch (Exception ex)
             {
